@@ -657,7 +657,7 @@ namespace Keysight.ObtPhysics.NG.Core.CalFiles
         {
 			if (import)
 			{
-				return File.Open(Path.Combine(CalFile.ImportDirectory, this.FileName + this.FileExtension), System.IO.FileMode.Open, System.IO.FileAccess.Read);
+				return File.Open(Path.Combine(this.ImportDirectory, this.FileName + this.FileExtension), System.IO.FileMode.Open, System.IO.FileAccess.Read);
 			}
             else if (loadDefault)
             {
@@ -674,7 +674,7 @@ namespace Keysight.ObtPhysics.NG.Core.CalFiles
         {
 			if (import)
 			{
-				string importFilePath = Path.Combine(CalFile.ImportDirectory, this.FileName + this.FileExtension);
+				string importFilePath = Path.Combine(this.ImportDirectory, this.FileName + this.FileExtension);
 				if (!File.Exists(importFilePath))
 				{
 					Agilent.Physics.Logging.PhysicsTrace.Trace(System.Diagnostics.TraceEventType.Error, string.Format("CalFileArray can't find import file: {0}.", importFilePath));

@@ -21,5 +21,9 @@ namespace Keysight.ObtPhysics.NG.Core.IO
         /// NI IO PXI BAR 3, defined in 3u FPGA
         /// </summary>
         PxiBar3,
+        /// <summary>
+        /// A32 register space, where the standard version register is read
+        /// </summary>
+        RegA32 = 3,
     };
 }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Keysight.ObtPhysics.NG.Core.IO.VisaIO;
+using AgVisa32Lib;
 
 namespace Keysight.ObtPhysics.NG.Core.IO
 {
@@ -24,11 +25,12 @@ namespace Keysight.ObtPhysics.NG.Core.IO
         public object Lock;
         #region "DLLImport"
         /// <summary>
-        /// Imported by ordinal with a raw pointer so ReadChunky can read into the middle of a
-        /// pinned array.
+        /// Takes a raw pointer so ReadChunky can read into the middle of a pinned array.
         /// </summary>
-        [DllImport("AGVISA32.DLL", CallingConvention = CallingConvention.Winapi, CharSet = CharSet.Ansi, SetLastError = true, ExactSpelling = true, EntryPoint = "#230")]
-        unsafe public static extern int MoveIn64(int vi, short accSpace, int offset, int length, long* buf64);
+        unsafe public static int MoveIn64(int vi, short accSpace, int offset, int length, long* buf64)
+        {
+            return AgVisa32.viMoveIn64(vi, accSpace, offset, length, buf64);
+        }
         #endregion "DLLImport"
 
         private bool m_disposed;         

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Collections.Generic;
 using Keysight.ObtPhysics.NG.Core.IO.VisaIO;
+using AgVisa32Lib;
 
 namespace Keysight.ObtPhysics.NG.Core.IO
 {

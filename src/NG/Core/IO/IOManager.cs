@@ -189,7 +189,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO
             {
                 // The version word holds the hardware id in the upper 16 bits and the revision in
                 // the lower 16, e.g. 0x00120003 gives id 0x12, rev 3.
-                uint result = (uint)endPoint.In32(AddressSpace.RegA32, versionRegister);
+                uint result = (uint)endPoint.In32((short)AddressSpace.RegA32, versionRegister);
                 hwRev = (int)(result & 0xFFFF);
                 hwID = (int)((result >> 16) & 0xFFFF);
             }

@@ -5,6 +5,7 @@ using System.Diagnostics;
 
 using Agilent.Physics.Logging;
 using Agilent.Physics.Timing;
+using Keysight.ObtPhysics.NG.Core.Util;
 
 namespace Keysight.ObtPhysics.NG.Core.IO
 {

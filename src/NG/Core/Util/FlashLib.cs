@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using Agilent.Physics.Logging;
+using Keysight.ObtPhysics.NG.Core.IO;
 
 namespace Keysight.ObtPhysics.NG.Core.Util
 {

@@ -4,26 +4,6 @@ using System.Xml.Serialization;
 
 namespace Keysight.ObtPhysics.NG.Core.IO.LatchAddress
 {
-    // This is shadow memory for an address, storage 8 bytes
-    // Store a value as an address, then shadow it via all 8 fields to show the bitfield patter
-    // when printed in a hex format
-    [StructLayout(LayoutKind.Explicit)]
-    public struct Shadow
-    {
-        /// <summary>
-        /// All four fields overlay the same bytes, so writing u8 changes only the low byte of u64
-        /// and leaves the upper bytes from earlier writes.
-        /// </summary>
-        [FieldOffset(0)]
-        public byte u8;
-        [FieldOffset(0)]
-        public ushort u16;
-        [FieldOffset(0)]
-        public uint u32;
-        [FieldOffset(0)]
-        public ulong u64;
-    }
-
     // A memory type access entity
     // Can it be read from, written to, or both?
     // Setup the shadow registers

@@ -14,6 +14,16 @@ namespace Keysight.ObtPhysics.NG.Core.IO.LatchAddress
         /// </summary>
         private ulong m_memValue;
 
+        /// <summary>
+        /// Size in bytes of a 32-bit data latch.
+        /// </summary>
+        public const uint INT32_TYPE_SIZE = 4;
+
+        /// <summary>
+        /// Size in bytes of a 64-bit data latch.
+        /// </summary>
+        public const uint INT64_TYPE_SIZE = 8;
+
         #region Constructors
         /// <summary>
         /// Default constructor.

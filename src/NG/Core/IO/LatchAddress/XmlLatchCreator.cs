@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
-using Agilent.Physics.Utilities;
 using System.Reflection;
 using System.Collections;
 using System.ComponentModel;
