@@ -57,14 +57,14 @@ namespace Agilent.Physics.Logging
         static TraceListener m_traceListener;
 
         /// <summary>
-        /// Uses Write, not WriteLine, so no line break is added; with no listener set the text is
+        /// Writes the trace as its own line, led by its prefix; with no listener set the text is
         /// dropped.
         /// </summary>
         static void WriteString(string traceData, string prefix = "Log: ")
         {
             if (m_traceListener != null)
             {
-                m_traceListener.Write(traceData);
+                m_traceListener.WriteLine(prefix + traceData);
             }
         }
 

@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using Agilent.Physics.Logging;
 
 
 namespace Agilent.Physics.Timing
@@ -8,6 +10,8 @@ namespace Agilent.Physics.Timing
     /// </summary>
     public class CodeTimer
     {
+        private readonly Stopwatch m_watch = new Stopwatch();
+
         /// <summary>
         /// Stop and TimeAction report elapsed time in milliseconds, so callers must not treat the
         /// result as seconds.
@@ -20,6 +24,7 @@ namespace Agilent.Physics.Timing
         /// </summary>
         public void Start()
         {
+            m_watch.Restart();
         }
 
         /// <summary>
@@ -28,7 +33,8 @@ namespace Agilent.Physics.Timing
         /// <returns>The elapsed time in milliseconds</returns>
         public double  Stop()
         {
-            return 0;
+            m_watch.Stop();
+            return m_watch.Elapsed.TotalMilliseconds;
         }
 
         /// <summary>
@@ -39,7 +45,11 @@ namespace Agilent.Physics.Timing
         /// <returns></returns>
         public double TimeAction(string title, Action action)
         {
-            return 0;
+            Start();
+            action();
+            double elapsedMs = Stop();
+            PhysicsTrace.Trace(TraceEventType.Information, "{0}: {1} ms", title, elapsedMs);
+            return elapsedMs;
         }
     }
 

@@ -1,3 +1,6 @@
+using System;
+using System.Diagnostics;
+
 namespace Agilent.Physics.Timing
 {
     /// <summary>
@@ -6,6 +9,9 @@ namespace Agilent.Physics.Timing
     /// </summary>
     public class DelayTimer
     {
+        private readonly Stopwatch m_watch = new Stopwatch();
+        private double m_delay;
+
         /// <summary>
         /// Overloaded constructor
         /// </summary>
@@ -18,6 +24,7 @@ namespace Agilent.Physics.Timing
         /// <param name="delay"></param>
         public DelayTimer(double delay)
         {
+            SetDelay(delay);
         }
         /// <summary>
         /// Restart a already setup timer
@@ -25,12 +32,15 @@ namespace Agilent.Physics.Timing
         /// <param name="delay"></param>
         public void SetDelay(double delay )
         {
+            m_delay = delay;
+            m_watch.Restart();
         }
         /// <summary>
         /// This method changes, for the better, the delay value without a restart 
         /// </summary>
         public void ExtendDelay(double increment)
         {
+            m_delay += increment;
         }
 
         /// <summary>
@@ -41,7 +51,7 @@ namespace Agilent.Physics.Timing
         {
             // Value is in seconds, per the summary; Shadow passes its intervals to SetDelay in
             // seconds as well.
-            return 0.0;
+            return Math.Max(0.0, m_delay - m_watch.Elapsed.TotalSeconds);
         }
         /// <summary>
         /// Determine whether DelayTimerMs has elapsed, and returns true if elapsed
@@ -51,7 +61,7 @@ namespace Agilent.Physics.Timing
         {
             // Shadow.UpdateRequired returns this result directly, so this decides when a shadowed
             // reading is read again from hardware.
-            return false;
+            return m_watch.Elapsed.TotalSeconds >= m_delay;
         }
         /// <summary>
         /// Max delay for this class

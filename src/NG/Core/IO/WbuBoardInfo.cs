@@ -261,8 +261,8 @@ namespace Keysight.ObtPhysics.NG.Core.IO
                     return false;
                 }
             } 
-            // The value is Stop() times 1000 cut to an int, yet it is traced as seconds.
-            var elapsedsecs = (int) (Timer.Stop() * 1000D);
+            // Stop() gives milliseconds, traced as whole seconds.
+            var elapsedsecs = (int) (Timer.Stop() / 1000D);
             PhysicsTrace.Trace(TraceEventType.Critical, String.Format("HeaderTest Ok. {0} seconds", elapsedsecs));
             return true;
         }
