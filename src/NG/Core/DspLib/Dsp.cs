@@ -416,8 +416,12 @@ namespace Keysight.ObtPhysics.NG.Core.DspLib
     {
 
         #region Array functions, inlined copypasta, not elegant but fast
-        [System.Runtime.InteropServices.DllImport("msvcrt.dll", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        private static extern unsafe IntPtr memcpy(void* dest, void* src, ulong count);
+        private static unsafe IntPtr memcpy(void* dest, void* src, ulong count)
+        {
+            // The runtime's own memory copy, so no C runtime library is needed.
+            Buffer.MemoryCopy(src, dest, count, count);
+            return (IntPtr)dest;
+        }
 
         /*  This version does a direct copy, with an offset in the destination.  No type allocations or range checking.
          *  The complex values are written to the double array as interleaved re/im pairs.
