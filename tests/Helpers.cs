@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Keysight.ObtPhysics.NG.Core.IO;
+using Keysight.ObtPhysics.NG.Core.Util;
 
 namespace InstrumentSupport.Tests
 {
@@ -54,6 +55,29 @@ namespace InstrumentSupport.Tests
         public void BlockRead(uint address, byte[] data, uint startIndex, uint numberOfBytesToRead)
         {
             Array.Copy(Bytes, address, data, startIndex, numberOfBytesToRead);
+        }
+    }
+
+    /// <summary>
+    /// A caller's smart flash: the library's flash utilities over a block flash.
+    /// </summary>
+    class SmartFlash : ISmartFlash
+    {
+        readonly IBlockFlash m_flash;
+
+        public SmartFlash(IBlockFlash flash)
+        {
+            m_flash = flash;
+        }
+
+        public void WriteEraseVerify(uint address, byte[] data, uint startIndex, uint numberOfBytesToWrite, uint retryAttempts)
+        {
+            FlashLib.WriteEraseVerify(m_flash, address, data, startIndex, numberOfBytesToWrite, retryAttempts);
+        }
+
+        public void Read(uint address, byte[] data, uint startIndex, uint numberOfBytesToRead, uint retryAttempts = 1)
+        {
+            FlashLib.Read(m_flash, address, data, startIndex, numberOfBytesToRead, retryAttempts);
         }
     }
 }

@@ -43,6 +43,9 @@ namespace Keysight.ObtPhysics.NG.Core.CalFiles
 
             CalFileBaseBoxDefaultStream = new CalFileDefaultStream(assemblyWithDefaultData);
 
+            AllCalDataLoadedOk = true;
+            AllAlignmentDataLoadedOk = true;
+
             // BACKDOOR CALFILE FOR INFO
             m_CalfileBackDoorFileInfo = new CalFileInfoBackDoor("BACKDOOR_CALFILE_INFO", BACKDOOR_CALFILE_INFO_NUM, this);
             // Dictionary.Add throws on a duplicate key, so AddFilesToCalManager must not register
@@ -54,8 +57,7 @@ namespace Keysight.ObtPhysics.NG.Core.CalFiles
         public string BasePath { get; private set; }
 
         /// <summary>
-        /// These flags are never set to true in this class; StartUpCalFileLoad only clears them, so
-        /// the caller must set them to true before startup loading for them to mean anything.
+        /// True from construction; StartUpCalFileLoad clears them when a file fails to load.
         /// </summary>
         public bool AllCalDataLoadedOk { get; set; }
         public bool AllAlignmentDataLoadedOk { get; set; }

@@ -22,9 +22,8 @@ namespace Keysight.ObtPhysics.NG.Core.CalFiles
             // Index at or before the range start clamps to the first element.
             if (index <= startIndex)
                 return calFile.GetValue(startIndex);
-            // Upper clamp returns the last element of the range; indexes between the end and end +
-            // 1 still interpolate from neighbouring cells.
-            if ((index - 1) > (startIndex + length)) 
+            // Index past the last element of the range clamps to that element.
+            if (index > (startIndex + length - 1))
                 return calFile.GetValue(startIndex + length -1);
 
             double val1, val2, resBase;
