@@ -239,10 +239,11 @@ namespace Keysight.ObtPhysics.NG.Core.Chip
             }
             else
             {
-                // ratio is how many times the VCO runs above the output frequency. Example: 1000
-                // MHz gives ratio 4, exp 2, and a 4000 MHz VCO.
-                double ratio = Math.Ceiling(3400.0 / freqMHz);
-                UInt32 exp = (UInt32)Math.Log(ratio, 2);
+                // ratio is how many times the VCO runs above the output frequency, the power of two
+                // that the divider gets. Example: 1000 MHz gives ratio 4, exp 2, and a 4000 MHz VCO;
+                // 700 MHz gives ratio 8, exp 3, and a 5600 MHz VCO.
+                UInt32 exp = (UInt32)Math.Ceiling(Math.Log2(Math.Ceiling(3400.0 / freqMHz)));
+                double ratio = 1U << (int)exp;
                 rfDividerSelect.Val = exp;
                 vcoTargetFreqHz = freqHz * ratio;
                 rfOutA.Val = 1;
@@ -255,9 +256,10 @@ namespace Keysight.ObtPhysics.NG.Core.Chip
             // goes on to FRAC2.
             n = (n - _int.Val) * (1UL << 24);
             frac1.Val = (UInt32)n;
-            // The FRAC2 scale is fpfd / gcd(fpfd, 100 kHz). Example: at 25 MHz the gcd is 100000,
-            // so the scale is 250.
+            // The FRAC2 scale, MOD2, is fpfd / gcd(fpfd, 100 kHz). Example: at 25 MHz the gcd is
+            // 100000, so the scale is 250.
             UInt32 gcd = (UInt32)(m_fpfdHz / Dsp.Gcd((Int64)m_fpfdHz, 100000L));
+            mod2.Val = gcd;
             frac2.Val = (UInt32)((n - frac1.Val) * gcd);
 
             // Clearing pd here means the next reg_4 write also undoes an earlier power-down.

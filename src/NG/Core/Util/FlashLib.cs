@@ -212,6 +212,8 @@ namespace Keysight.ObtPhysics.NG.Core.Util
                 endReadIndex = (endErasingBlock - startErasingBlock) * flash.EraseBlockSize;        //offset the write index properly (from the actual start index)                
             }
 
+            // A write that ends on a block boundary touches nothing of the block that starts there.
+            if (!didEndRead && (address + numberOfBytesToWrite) % flash.EraseBlockSize == 0) endErasingBlock--;
             // Erases every block from startErasingBlock through endErasingBlock inclusive, e.g.
             // blocks 1..1 gives 0x10000 bytes.
             numBytesToErase = (endErasingBlock - startErasingBlock + 1) * flash.EraseBlockSize;  //then expand total size to get full erase of everything
@@ -237,10 +239,10 @@ namespace Keysight.ObtPhysics.NG.Core.Util
                 Read(flash, endReadAddr, writeData, endReadIndex, flash.EraseBlockSize, retries);
 
             //copy user data from their data stream, to start of re-written data write 
-            int j = 0;
+            uint j = startIndex;
             // User bytes overwrite the read-back data, so preserved edge bytes remain only outside
             // [startReadAddr, startReadAddr + numberOfBytesToWrite).
-            for (uint di = startReadAddr; di < numberOfBytesToWrite + startReadAddr; ++di) //came from user data, use zero index for it too
+            for (uint di = startReadAddr; di < numberOfBytesToWrite + startReadAddr; ++di) //came from user data, from its startIndex
                 writeData[di] = data[j++];
                         
 
