@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Keysight.ObtPhysics.NG.Core.IO;
+using Keysight.ObtPhysics.NG.Core.IO.LatchAddress;
 using Keysight.ObtPhysics.NG.Core.Util;
 
 namespace InstrumentSupport.Tests
@@ -18,6 +19,16 @@ namespace InstrumentSupport.Tests
         public void Build(string resourceName, List<string> errors)
         {
             BuildLatchesFromFile(resourceName, null, new object(), typeof(TestIOManager).Assembly, errors);
+        }
+
+        public void BuildMulti(string resourceName, List<MultiDeviceParserInfo> instances, List<string> errors)
+        {
+            BuildMultiLatchesFromFile(resourceName, instances, typeof(TestIOManager).Assembly, errors);
+        }
+
+        public static void Versioning(ISession session, int expectedHwid, int maxRev, out int hwID, out int hwRev)
+        {
+            GetStandardVersioning(session, 0x10, expectedHwid, maxRev, out hwID, out hwRev);
         }
     }
 

@@ -104,7 +104,8 @@ namespace Keysight.ObtPhysics.NG.Core.IO.LatchAddress
             }
             else
             {
-                throw new NotImplementedException();
+                // must be a long; its bits are kept, as vwrite(ulong) converts them
+                rtrn = (ulong)(long)m_propInfo.GetValue(m_o);
             }
         }
 
