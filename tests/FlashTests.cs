@@ -45,7 +45,7 @@ namespace InstrumentSupport.Tests
         }
 
         [Fact]
-        public void DoubleVerifyWriteNeedsAlignedStartAndReadRetriesFlashErrors()
+        public void BlockWritesAndReadRetries()
         {
             MemoryFlash flash = PatternFlash();
             byte after = flash.Bytes[0x1003];
@@ -53,6 +53,8 @@ namespace InstrumentSupport.Tests
 
             FlashLib.BlockWriteEraseDoubleVerify(flash, 0x1000, new byte[] { 1, 2, 3 }, 0, 3, 0);
             Assert.Equal(new byte[] { 1, 2, 3, after }, flash.Bytes.Skip(0x1000).Take(4));
+            FlashLib.BlockWriteErase(flash, 0x3000, new byte[] { 0, 9, 8 }, 1, 2);
+            Assert.Equal(new byte[] { 9, 8 }, flash.Bytes.Skip(0x3000).Take(2));
 
             int calls = 0;
             var flaky = new FlakyFlash(() => ++calls < 3);
