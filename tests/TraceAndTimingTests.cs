@@ -98,10 +98,10 @@ namespace InstrumentSupport.Tests
         [Fact]
         public void DelayTimerCountsDownAndExtends()
         {
-            var timer = new DelayTimer(0.05);
+            var timer = new DelayTimer(5);
             Assert.False(timer.DelayDone());
             timer.ExtendDelay(10);
-            Assert.InRange(timer.TimeLeft(), 9.9, 10.05);
+            Assert.InRange(timer.TimeLeft(), 14, 15);
             timer.SetDelay(0.02);
             Thread.Sleep(50);
             Assert.True(timer.DelayDone());
