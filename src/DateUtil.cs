@@ -63,7 +63,7 @@ namespace Keysight.ObtPhysics
             else if (month > 12) month = 12;
 
             if (day < 1) day = 1;
-            else if (day > 31) day = 31;
+            else if (day > DateTime.DaysInMonth(year, month)) day = DateTime.DaysInMonth(year, month);
 
             if (hour > 23) hour = 23;
 

@@ -78,6 +78,8 @@ namespace InstrumentSupport.Tests
             FpgaEvent simulated = manager.CreateFpgaEvent(true, Slot5, null);
             Assert.Equal(FpgaEvent.ARB_RUNNING, simulated.WaitForEvent(FpgaEvent.ARB_RUNNING, null, 0));
             Assert.Equal(0, simulated.GetEvents());
+            Assert.Equal(0, simulated.WaitForEvent_real(0x20, null, 30));
+            Assert.Equal(0, simulated.WaitForEvent_real(0x20, null, 30));
         }
 
         [Fact]

@@ -51,6 +51,7 @@ namespace InstrumentSupport.Tests
             Assert.Equal(20150108.134530, DateUtil.DateToDouble(when), 6);
             Assert.Equal(when, DateUtil.DoubleToDateTime(DateUtil.DateToDouble(when)));
             Assert.Equal(new DateTime(2015, 12, 31, 23, 59, 59), DateUtil.DoubleToDateTime(20151399.996199));
+            Assert.Equal(new DateTime(2023, 2, 28, 12, 0, 0), DateUtil.DoubleToDateTime(20230299.12));
 
             Assert.Equal("Low band", Description.GetAttribute(Band.Low));
             Assert.Equal("High", Description.GetAttribute(Band.High));

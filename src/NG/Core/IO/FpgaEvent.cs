@@ -671,8 +671,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO
         /// <returns></returns>
         override public int GetEvents()
         {
-            // The simulated register always reads zero, so the inherited WaitForEvent_real always
-            // reports no event.
+            // The simulated register always reads zero, so WaitForEvent_real always reports no event.
             return 0;
         }
 
@@ -685,6 +684,15 @@ namespace Keysight.ObtPhysics.NG.Core.IO
             // Every requested bit is reported as fired at once, so simulated waits never block or
             // time out.
             return mask;
+        }
+
+        /// <summary>
+        /// Waits for an interrupt; no VISA session is touched and no bit is claimed.
+        /// </summary>
+        /// <returns></returns>
+        public override int WaitForEvent_real(int mask, WaitHandle abortEvent, int msTimeout)
+        {
+            return mask & GetEvents();
         }
 
         /// <summary>
