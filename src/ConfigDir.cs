@@ -87,10 +87,10 @@ namespace Keysight.ObtPhysics
                     attributes &= ~FileAttributes.ReadOnly;
                     dInfo.Attributes = attributes;
                     System.Security.AccessControl.DirectorySecurity dirSecurity = dInfo.GetAccessControl();
-                    // Grants full control to "everyone". ContainerInherit|ObjectInherit carries
-                    // the rule to subfolders and files, and NoPropagateInherit limits it to the
-                    // direct children.
-                    dirSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule("everyone", System.Security.AccessControl.FileSystemRights.FullControl,
+                    // Grants everyone, by its well-known SID, rights to modify files but not their
+                    // permissions or ownership. ContainerInherit|ObjectInherit carries the rule to
+                    // subfolders and files, and NoPropagateInherit limits it to the direct children.
+                    dirSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null), System.Security.AccessControl.FileSystemRights.Modify,
                         System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit,
                         System.Security.AccessControl.PropagationFlags.NoPropagateInherit, System.Security.AccessControl.AccessControlType.Allow));
                     dInfo.SetAccessControl(dirSecurity);

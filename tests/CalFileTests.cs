@@ -129,6 +129,20 @@ namespace InstrumentSupport.Tests
         }
 
         [Fact]
+        public void StoredFileWithMoreRowsFillsEachSubTable()
+        {
+            string basePath = Path.Combine(Path.GetTempPath(), "CalShapes");
+            var stored = new CalFileArray(basePath, "Shape", null, new CalFileSettings { FileNumber = 50, FileName = "Shape", RowSize = 3, ColSize = 2, SubTableSize = 2 });
+            stored.SetRangeValues(0, 12, new double[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11 });
+            stored.Update();
+
+            var smaller = new CalFileArray(basePath, "Shape", null, new CalFileSettings { FileNumber = 50, FileName = "Shape", RowSize = 2, ColSize = 4, SubTableSize = 2 });
+            Assert.Equal(CalFile.LoadSuccess.SuccessWithColumnsAndRowsAdjusted, smaller.Load(false));
+            Assert.Equal(new double[] { 2, 3, 0, 0 }, new[] { smaller[0, 1, 0], smaller[0, 1, 1], smaller[0, 1, 2], smaller[0, 1, 3] });
+            Assert.Equal(new double[] { 6, 7, 8, 9 }, new[] { smaller[1, 0, 0], smaller[1, 0, 1], smaller[1, 1, 0], smaller[1, 1, 1] });
+        }
+
+        [Fact]
         public void InterpolationStaysInsideItsRange()
         {
             var cal = new CalFileDynamicArray(1, 4, "Interp", 1);

@@ -89,6 +89,7 @@ namespace InstrumentSupport.Tests
             board.PendingOfRevision = 'B';
             board.PendingName = "Synth board";
             board.PendingOptionFlags = 0x8001;
+            Assert.Equal("", board.PartNumber);
             board.BoardWrite(true);
 
             var read = new WbuBoardInfo(flash, 0x2000);

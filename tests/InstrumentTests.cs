@@ -80,6 +80,10 @@ namespace InstrumentSupport.Tests
             Assert.Equal(0, simulated.GetEvents());
             Assert.Equal(0, simulated.WaitForEvent_real(0x20, null, 30));
             Assert.Equal(0, simulated.WaitForEvent_real(0x20, null, 30));
+
+            var unopened = new FpgaEvent();
+            Assert.Throws<VisaException>(() => unopened.WaitForEvent_real(0x20, null, 10));
+            Assert.Throws<VisaException>(() => unopened.WaitForEvent_real(0x20, null, 10));
         }
 
         [Fact]

@@ -66,11 +66,11 @@ namespace Agilent.Physics.Timing
         /// <summary>
         /// Max delay for this class
         /// </summary>
-        public static double MaxDelay {get { return 0.0; }}
+        public static double MaxDelay {get { return 1000.0; }}
         /// <summary>
         /// Min delay for this class
         /// </summary>
-        public static double MinDelay { get { return 1000.0; } }
+        public static double MinDelay { get { return 0.0; } }
 
     }
 }

@@ -522,6 +522,10 @@ namespace Keysight.ObtPhysics.NG.Core.CalFiles
 							}
 						}
 					}
+					// Stored rows past the configured ones are skipped, so the next sub-table
+					// starts at its own data.
+					if (i < subTableSize && rowSize > this.RowSize)
+						binReader.BaseStream.Position += (long)(rowSize - this.RowSize) * colSize * m_bytesPerStorageElement;
 				}
 			}
 

@@ -94,9 +94,9 @@ namespace Keysight.ObtPhysics.NG.Core.CalFiles
 
                 CheckSumSize = binReader.ReadInt32();
 
-                // Rejects empty tables, data larger than the caller allows, and element widths the
-                // caller cannot decode.
-                if (Size <= 0 || DataSizeInBytes > maxByteSize || ElementByteSize != bytesPerDataElement)
+                // Rejects empty or negative dimensions, data larger than the caller allows (counted
+                // without overflow), and element widths the caller cannot decode.
+                if (RowSize <= 0 || ColSize <= 0 || SubTableSize <= 0 || (double)RowSize * ColSize * SubTableSize * ElementByteSize > maxByteSize || ElementByteSize != bytesPerDataElement)
                     return CalFile.LoadSuccess.InvalidHeaderError;
 
                 if (CheckSumSize <= 0 || CheckSumSize > CHECKSUM_SIZE_RESERVE)

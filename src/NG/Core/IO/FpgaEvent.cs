@@ -360,8 +360,16 @@ namespace Keysight.ObtPhysics.NG.Core.IO
                 // remove this entry.
                 this.mSignalDictionary.Add(mask, eventWaitHandle);
                 // The bit is unmasked only after the wait handle is stored, so an interrupt
-                // arriving at once still finds someone to signal.
-                this.Enable(mask);
+                // arriving at once still finds someone to signal. A failed enable releases the bit.
+                try
+                {
+                    this.Enable(mask);
+                }
+                catch
+                {
+                    this.RemoveSignal(mask);
+                    throw;
+                }
             }
         }
 
@@ -473,8 +481,8 @@ namespace Keysight.ObtPhysics.NG.Core.IO
         /// <returns>Status bit register</returns>
         virtual public int WaitForEvent_real(int mask, WaitHandle abortEvent, int msTimeout)
         {
-            //Allocate a signal
-            EventWaitHandle eventWaitHandle = new ManualResetEvent(false);
+            //Allocate a signal, released when the wait returns
+            using EventWaitHandle eventWaitHandle = new ManualResetEvent(false);
             // Throws before any wait when the bit is already claimed, so two callers never share
             // one bit.
             this.AddSignal(mask, eventWaitHandle);

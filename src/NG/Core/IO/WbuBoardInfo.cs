@@ -347,20 +347,11 @@ namespace Keysight.ObtPhysics.NG.Core.IO
 
             mHeaderValid = false;
 
-            // An erased or corrupt header clears the pending fields, so a later BoardWrite writes
-            // an empty identity unless the caller sets them.
+            // An erased or corrupt header leaves the pending fields as they are: the constructor
+            // starts them empty, and values a caller set stay for the next BoardWrite.
             if ((sum != 0) | (allFF == true))
             {
                 PhysicsTrace.Trace(TraceEventType.Warning, string.Format("Invalid board header at address 0x{0:x8}", m_infoAddr) );
-
-                // intialize variables
-                PendingHardwareRevision = 0;                
-                PendingPartNumber = "";
-                PendingSerialNumber = "";
-                PendingMaterialRevision = "";
-                PendingOfRevision = '0';
-                PendingName = "";
-                PendingOptionFlags = 0;
                 return;
             }
 
