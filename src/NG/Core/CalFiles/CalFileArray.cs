@@ -32,7 +32,7 @@ namespace Keysight.ObtPhysics.NG.Core.CalFiles
 	public class CalFileArray : CalFile
 	{
 		//size of the file header in bytes
-		private const int HeaderLength = 64;
+		private const int HeaderLength = HeaderData.HEADER_SIZE;
 
 		private double[] m_data;
 		private int m_bytesPerStorageElement;

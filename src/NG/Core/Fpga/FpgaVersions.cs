@@ -203,10 +203,7 @@ namespace Keysight.ObtPhysics.NG.Core.Fpga
             Rev = 8,
             File = 16,
             FullFile = 32,
-            /// <summary>
-            /// Equal to HwId + Rev.
-            /// </summary>
-            Std = 9, // HwId, Rev
+            Std = HwId + Rev, // HwId, Rev
             StdFile = HwId + Rev + File, // HwId, Rev, File
             StdFileForce = HwId + Rev + File + ForceDev + ForcePri, // HwId, Rev, File, AssemblyName, Priority
             StdForce = HwId + Rev, // HwId, Rev

@@ -439,7 +439,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO
         /// <summary>
         /// WBU board header descriptor. Use serialization constraint to determine sizes more easily.
         /// </summary>
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size=64)]
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size=WBU_HEADER_SIZE)]
         private struct WbuBoardHeader
         {
             /// <summary>
@@ -447,14 +447,14 @@ namespace Keysight.ObtPhysics.NG.Core.IO
             /// code writes bytes 62 and 63 directly.
             /// </summary>
             public UInt16 hardwareRevision;
-            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = 12)]
+            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = PART_NUMBER_SIZE)]
             public string partNumber;
-            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = 12)]
+            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = SERIAL_NUMBER_SIZE)]
             public string serialNumber;
-            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = 5)]
+            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = MATERIAL_REVISION_SIZE)]
             public string materialRevision;
             public Char ofRevision;
-            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = 26)]
+            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = NAME_SIZE)]
             public string name;
             public UInt16 optionFlags;
             public UInt16 extra;
