@@ -16,12 +16,12 @@ namespace Keysight.ObtPhysics
         {
             // Example: 2015-01-08 13:45:30 gives 20150108.134530. A double holds about 15-16
             // significant digits, so the 14 digits fit but the fraction is not stored exactly.
-            return (double)(time.Year * 10000 +
-                            time.Month * 100 +
-                            time.Day +
-                            (double)time.Hour / 100 +
-                            (double)time.Minute / 10000 +
-                            (double)time.Second / 1000000);
+            return time.Year * 10000 +
+                   time.Month * 100 +
+                   time.Day +
+                   (double)time.Hour / 100 +
+                   (double)time.Minute / 10000 +
+                   (double)time.Second / 1000000;
 
         }
 
@@ -51,8 +51,7 @@ namespace Keysight.ObtPhysics
             int hour = dec / 10000;
             int dec2 = dec - (hour * 10000);
             int minute = dec2 / 100;
-            int dec3 = dec2 - (minute * 100);
-            int second = dec3;
+            int second = dec2 - (minute * 100);
 
             // Out-of-range fields are clamped instead of throwing, e.g. month 13 becomes 12 and
             // hour 99 becomes 23.

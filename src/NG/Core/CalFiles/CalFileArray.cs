@@ -404,7 +404,7 @@ namespace Keysight.ObtPhysics.NG.Core.CalFiles
 
 				using (BinaryReader binReader = new BinaryReader(GetFileReadStream(loadDefault, import)))
 				{
-					binReader.BaseStream.Position = (long)HeaderLength;
+					binReader.BaseStream.Position = HeaderLength;
 					binReader.Read(data, 0, (int)dataSize);
 				}
 
@@ -456,7 +456,7 @@ namespace Keysight.ObtPhysics.NG.Core.CalFiles
 						double val, normalizer;
 						for (index = 0; index < this.Size; index++)
 						{
-							val = (double)binReader.ReadSingle();
+							val = binReader.ReadSingle();
 							//normalize, easier to wrap our head around the precision
 							if (val == 0d)
 							{
@@ -650,7 +650,7 @@ namespace Keysight.ObtPhysics.NG.Core.CalFiles
 				b.Write(this.Version); //integer
 				b.Write((short)this.SubTableSize);
 				b.Write((short)0); //Ignore
-				b.Write((int)md5Bytes.Length);
+				b.Write(md5Bytes.Length);
 				b.Write(md5Bytes);
 			}
 
@@ -780,7 +780,7 @@ namespace Keysight.ObtPhysics.NG.Core.CalFiles
 
 					}
 
-					ms.Position = (long)offset;
+					ms.Position = offset;
 					md5Out = md5Ctx.ComputeHash(ms);
 				}
 			}

@@ -29,10 +29,10 @@ namespace Keysight.ObtPhysics.NG.Core.CalFiles
             double val1, val2, resBase;
             int flIndex = (int)Math.Floor(index);
             int clIndex = (int)Math.Ceiling(index);
-            val1 = (double)calFile.GetValue(flIndex);
-            val2 = (double)calFile.GetValue(clIndex);
+            val1 = calFile.GetValue(flIndex);
+            val2 = calFile.GetValue(clIndex);
             // Example: index 3.25 with values 10 and 14 gives 10 + (14 - 10) * 0.25 = 11.
-            resBase = (double)(index - Math.Floor(index));
+            resBase = index - Math.Floor(index);
             return ((val2 - val1) * resBase + val1);
         }
 

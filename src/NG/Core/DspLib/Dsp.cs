@@ -438,7 +438,7 @@ namespace Keysight.ObtPhysics.NG.Core.DspLib
                     // Offsets are counted in Complex elements on the source and doubles on the
                     // destination.
                     double* pS = (double*)(pSrc + sourceOffset);
-                    memcpy((void*)pD, (void*)pS, nBytesToCopy);
+                    memcpy(pD, pS, nBytesToCopy);
                 }
             }
         }
@@ -457,7 +457,7 @@ namespace Keysight.ObtPhysics.NG.Core.DspLib
                     // counts doubles.
                     double* pD = (double*)(pDest + destOffset);
                     double* pS = pSrc + sourceOffset;
-                    memcpy((void*)pD, (void*)pS, nBytesToCopy);
+                    memcpy(pD, pS, nBytesToCopy);
                 }
             }
         }      

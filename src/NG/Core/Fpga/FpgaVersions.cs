@@ -117,7 +117,7 @@ namespace Keysight.ObtPhysics.NG.Core.Fpga
             uint b2 = UInt32.Parse(parts[1], System.Globalization.NumberStyles.AllowHexSpecifier);
             uint b3 = UInt32.Parse(parts[0], System.Globalization.NumberStyles.AllowHexSpecifier);
 
-            version = (uint)(b0 | (b1 << 8) | (b2 << 16) | (b3 << 24));
+            version = b0 | (b1 << 8) | (b2 << 16) | (b3 << 24);
             return true;
         }
 

@@ -41,9 +41,8 @@ namespace Keysight.ObtPhysics.NG.Core.IO
             }
             set
             {
-                int value0 = value ? 1 : 0;
                 // Stored as 1 or 0 through Write(int), which traces when tracing is on.
-                m_memoryLatch.Write(value0);
+                m_memoryLatch.Write(value ? 1 : 0);
             }
         }
     }

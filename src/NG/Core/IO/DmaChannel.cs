@@ -77,7 +77,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO
                 // mSpace is readonly and assigned only when every attribute call succeeded.
                 mSpace = (short)addressSpace;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 Close();
                 throw;

@@ -329,8 +329,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO
         public List<string> GetSupportedLatchNames()
         {
             // Names come out in ordinal sort order because the table is a SortedDictionary.
-            List<string> names = m_LatchList.Keys.ToList<string>();
-            return names;
+            return m_LatchList.Keys.ToList();
         }
 
         /// <summary>

@@ -386,14 +386,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO
         /// <returns>Value dependent on the control function.</returns>
         public int Ctrl(int function)
         {
-            try
-            {
-                return m_AddrHandle.ctrl(function);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            return m_AddrHandle.ctrl(function);
         }
         #endregion
 

@@ -324,7 +324,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO
 
             try
             {
-                FlashLib.Read(m_blockFlash, m_infoAddr, headerBuffer, (uint)0 ,(uint)(WBU_HEADER_SIZE), (uint)1 );
+                FlashLib.Read(m_blockFlash, m_infoAddr, headerBuffer, 0, WBU_HEADER_SIZE, 1);
             }
             catch (Exception ex)
             {
@@ -408,9 +408,9 @@ namespace Keysight.ObtPhysics.NG.Core.IO
             // actually holds, even if the write throws.
             mHeaderValid = false;
             if (verify)
-                FlashLib.BlockWriteEraseDoubleVerify(m_blockFlash, m_infoAddr, headerBuffer, (uint)0 , (uint)(WBU_HEADER_SIZE), (uint)3, true );
+                FlashLib.BlockWriteEraseDoubleVerify(m_blockFlash, m_infoAddr, headerBuffer, 0, WBU_HEADER_SIZE, 3, true);
             else
-                FlashLib.BlockWriteErase(m_blockFlash, m_infoAddr, headerBuffer, (uint)0 , (uint)(WBU_HEADER_SIZE) );
+                FlashLib.BlockWriteErase(m_blockFlash, m_infoAddr, headerBuffer, 0, WBU_HEADER_SIZE);
         }
 
         /// <summary>

@@ -28,7 +28,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO.LatchAddress
             // Signed types are sent through their unsigned counterpart of the same width.
             if (type.Equals(typeof(uint)) || type.Equals(typeof(int))) { uint lowVal = (uint)value; m_Addr.write(lowVal); return; }
             // Types outside this list throw, so T must be one of these primitives.
-            if (type.Equals(typeof(ulong)) || type.Equals(typeof(long))) { ulong lowVal = (ulong)value; m_Addr.write(lowVal); return; }
+            if (type.Equals(typeof(ulong)) || type.Equals(typeof(long))) { m_Addr.write(value); return; }
             else { throw new NotImplementedException(); }
         }
 

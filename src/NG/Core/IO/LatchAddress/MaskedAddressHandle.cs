@@ -96,7 +96,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO.LatchAddress
             UInt64 lowVal;
             if (rtrn is T) { m_Addr.read(out rtrn); lowVal = rtrn; }
             else { lowVal = this.MismatchedSizeRead(); }
-            rtrn = (ulong)((lowVal >> (int)m_Shift) & m_SetMask);
+            rtrn = (lowVal >> (int)m_Shift) & m_SetMask;
         }
 
         public override void write(byte value)
@@ -171,8 +171,8 @@ namespace Keysight.ObtPhysics.NG.Core.IO.LatchAddress
             {
                 UInt64 lowVal;
                 m_Addr.read(out lowVal, true);
-                lowVal &= (ulong)m_ClearMask;
-                lowVal |= (ulong)((value & m_SetMask) << (int)m_Shift);
+                lowVal &= m_ClearMask;
+                lowVal |= (value & m_SetMask) << (int)m_Shift;
                 m_Addr.write(lowVal);
                 Written = true;
             }
@@ -219,7 +219,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO.LatchAddress
             if (type.Equals(typeof(byte))) { byte lowVal = (byte)value; m_Addr.write(lowVal); Written = true; return; }
             if (type.Equals(typeof(ushort))) { ushort lowVal = (ushort)value; m_Addr.write(lowVal); Written = true; return; }
             if (type.Equals(typeof(uint))) { uint lowVal = (uint)value; m_Addr.write(lowVal); Written = true; return; }
-            if (type.Equals(typeof(ulong))) { UInt64 lowVal = (UInt64)value; m_Addr.write(lowVal); Written = true; return; }
+            if (type.Equals(typeof(ulong))) { m_Addr.write(value); Written = true; return; }
             else { throw new NotImplementedException(); }
         }
 

@@ -86,7 +86,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO.LatchAddress
         /// </summary>
         protected override void vread(out UInt64 rtrn)
         {
-            rtrn = (UInt64)m_memValue;
+            rtrn = m_memValue;
         }
 
         /// <summary>

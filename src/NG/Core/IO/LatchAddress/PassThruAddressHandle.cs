@@ -65,8 +65,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO.LatchAddress
             }
             else if (tType.Equals(typeof(UInt64)))
             {
-                UInt64 val = value;
-                m_Addr.write(val);
+                m_Addr.write(value);
                 Written = true;
             }
             else
@@ -89,25 +88,25 @@ namespace Keysight.ObtPhysics.NG.Core.IO.LatchAddress
             {
                 byte val;
                 m_Addr.read(out val, false);
-                retVal = (ulong)val;
+                retVal = val;
             }
             else if (tType.Equals(typeof(UInt16)))
             {
                 UInt16 val;
                 m_Addr.read(out val, false);
-                retVal = (ulong)val;
+                retVal = val;
             }
             else if (tType.Equals(typeof(UInt32)))
             {
                 UInt32 val;
                 m_Addr.read(out val, false);
-                retVal = (ulong)val;
+                retVal = val;
             }
             else if (tType.Equals(typeof(UInt64)))
             {
                 UInt64 val;
                 m_Addr.read(out val, false);
-                retVal = (ulong)val;
+                retVal = val;
             }
             else
             {
@@ -128,25 +127,25 @@ namespace Keysight.ObtPhysics.NG.Core.IO.LatchAddress
             {
                 byte val;
                 m_Addr.shadow(out val);
-                retVal = (ulong)val;
+                retVal = val;
             }
             else if (tType.Equals(typeof(UInt16)))
             {
                 UInt16 val;
                 m_Addr.shadow(out val);
-                retVal = (ulong)val;
+                retVal = val;
             }
             else if (tType.Equals(typeof(UInt32)))
             {
                 UInt32 val;
                 m_Addr.shadow(out val);
-                retVal = (ulong)val;
+                retVal = val;
             }
             else if (tType.Equals(typeof(UInt64)))
             {
                 UInt64 val;
                 m_Addr.shadow(out val);
-                retVal = (ulong)val;
+                retVal = val;
             }
             else
             {
@@ -270,7 +269,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO.LatchAddress
             }
             else
             {
-                MismatchedSizeWrite((ulong)value);
+                MismatchedSizeWrite(value);
             }
         }
 
@@ -286,7 +285,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO.LatchAddress
             }
             else
             {
-                MismatchedSizeWrite((ulong)value);
+                MismatchedSizeWrite(value);
             }
         }
 
@@ -302,7 +301,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO.LatchAddress
             }
             else
             {
-                MismatchedSizeWrite((ulong)value);
+                MismatchedSizeWrite(value);
             }
         }
 

@@ -264,14 +264,12 @@ namespace Keysight.ObtPhysics.NG.Core.IO.LatchAddress
                         // when the type cannot be parsed from text.
                         if( TypeDescriptor.GetConverter(paramAry[0].ParameterType).CanConvertFrom(typeof(string)) )
                         {
-                            object val = null;
-                            val = TypeDescriptor.GetConverter(paramAry[0].ParameterType).ConvertFrom(xe.Value);
+                            object val = TypeDescriptor.GetConverter(paramAry[0].ParameterType).ConvertFrom(xe.Value);
                             mInfo.Invoke(element, new object[] { val });
                         }
                         else if ( TypeDescriptor.GetConverter(paramAry[0].ParameterType).CanConvertFrom(typeof(XElement)) )
                         {
-                            object val = null;
-                            val = TypeDescriptor.GetConverter(paramAry[0].ParameterType).ConvertFrom(xe);
+                            object val = TypeDescriptor.GetConverter(paramAry[0].ParameterType).ConvertFrom(xe);
                             mInfo.Invoke(element, new object[] { val });
                         }
                         else
@@ -404,7 +402,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO.LatchAddress
                                     latch.Set((UInt32)setValue);
                                     break;
                                 case 8:
-                                    latch.Set((UInt64)setValue);
+                                    latch.Set(setValue);
                                     break;
                                 default:
                                     errorList.Add(string.Format("ERROR: {0} Illegal address size: {1}", latch.Name, addr.Size));

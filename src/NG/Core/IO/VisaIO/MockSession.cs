@@ -129,11 +129,10 @@ namespace Keysight.ObtPhysics.NG.Core.IO.VisaIO
         }
         public void Out64(short bar, long barOffset, long writeValue)
         {
-            var value = writeValue; 
             // A 64-bit write is split into two 32-bit cells, low word at the offset and high word
             // at offset + 4, so In32 can read either half.
-            var dataLow = (int)(value & 0xFFFFFFFF);
-            var dataHigh = (int)((value >> 32) & 0xffffffff);
+            var dataLow = (int)(writeValue & 0xFFFFFFFF);
+            var dataHigh = (int)((writeValue >> 32) & 0xffffffff);
             mMemory[(int)barOffset] = dataLow;
             mMemory[(int)barOffset + 4] = dataHigh;
         }
