@@ -36,11 +36,11 @@ namespace Keysight.ObtPhysics
         {
             // Decimal keeps the digits shown in the double's text form, so 0.134530 does not
             // truncate to 0.134529. Abs turns a negative value into the same date.
-            decimal value2 = (decimal)Math.Abs(value);
-            int whole = (int)value2;
+            decimal absValue = (decimal)Math.Abs(value);
+            int whole = (int)absValue;
             // Truncates to six fraction digits, e.g. 0.134530 * 1000000 = 134530, split below as
             // 13, 45, 30.
-            int dec = (int)((value2 - whole) * 1000000);
+            int dec = (int)((absValue - whole) * 1000000);
 
             int year = whole / 10000;
             whole = whole - (year * 10000);

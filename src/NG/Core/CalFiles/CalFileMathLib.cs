@@ -38,24 +38,24 @@ namespace Keysight.ObtPhysics.NG.Core.CalFiles
 
         public static double InterpolateOnRow(CalFile calFile, double targetIndex, int row)
         {
-            int mCalArrayRowLength = calFile.ColSize;
+            int rowLength = calFile.ColSize;
             int index = 0;
 
             // round down to the column below and interpolate
             if (targetIndex <= 0)
             {
-                index = row * mCalArrayRowLength;
+                index = row * rowLength;
                 return calFile.GetValue(index);
             }
             // Clamping at the last column keeps nFLIndex + 1 inside the row.
-            if (targetIndex >= (mCalArrayRowLength - 1))
+            if (targetIndex >= (rowLength - 1))
             {
-                index = row * mCalArrayRowLength + (mCalArrayRowLength - 1);
+                index = row * rowLength + (rowLength - 1);
                 return calFile.GetValue(index);
             }
 
             double colInteger = Math.Floor(targetIndex);
-            int nFLIndex = row * mCalArrayRowLength + (int)colInteger;
+            int nFLIndex = row * rowLength + (int)colInteger;
             double val1 = calFile.GetValue(nFLIndex);
             double val2 = calFile.GetValue(nFLIndex + 1);
 

@@ -258,9 +258,9 @@ namespace Keysight.ObtPhysics.NG.Core.Chip
             frac1.Val = (UInt32)n;
             // The FRAC2 scale, MOD2, is fpfd / gcd(fpfd, 100 kHz). Example: at 25 MHz the gcd is
             // 100000, so the scale is 250.
-            UInt32 gcd = (UInt32)(m_fpfdHz / Dsp.Gcd((Int64)m_fpfdHz, 100000L));
-            mod2.Val = gcd;
-            frac2.Val = (UInt32)((n - frac1.Val) * gcd);
+            UInt32 frac2Modulus = (UInt32)(m_fpfdHz / Dsp.Gcd((Int64)m_fpfdHz, 100000L));
+            mod2.Val = frac2Modulus;
+            frac2.Val = (UInt32)((n - frac1.Val) * frac2Modulus);
 
             // Clearing pd here means the next reg_4 write also undoes an earlier power-down.
             pd.Val = 0;

@@ -228,11 +228,11 @@ namespace Keysight.ObtPhysics.NG.Core.Fpga
         /// <param name="indexElement">The XmlElement containing the parsed data.</param>
         public FpgaIndexEntry(XmlElement indexElement)
         {
-            XmlNode mid = indexElement.SelectSingleNode("HardwareID");
-            m_hwId = GetNodeTextValue(mid);
+            XmlNode idNode = indexElement.SelectSingleNode("HardwareID");
+            m_hwId = GetNodeTextValue(idNode);
 
-            XmlNode rev = indexElement.SelectSingleNode("CodeRevision");
-            m_revision = GetNodeTextValue(rev);
+            XmlNode revisionNode = indexElement.SelectSingleNode("CodeRevision");
+            m_revision = GetNodeTextValue(revisionNode);
 
             XmlNode fileNode = indexElement.SelectSingleNode("CodeFile");
             m_filename = GetNodeTextValue(fileNode);

@@ -66,10 +66,10 @@ namespace Keysight.ObtPhysics.NG.Core.IO
                 if (result < 0) throw new VisaException(result);
 
                 // Exactly one of the two direction attributes is set to 1.
-                int isIni = (isInput) ? 1 : 0;
+                int isIn = (isInput) ? 1 : 0;
                 int isOut = (isInput) ? 0 : 1;
 
-                result = AgVisa32.viSetAttribute(mSession, 0x3FFF0041, isIni);
+                result = AgVisa32.viSetAttribute(mSession, 0x3FFF0041, isIn);
                 if (result < 0) throw new VisaException(result);
                 result = AgVisa32.viSetAttribute(mSession, 0x3FFF0040, isOut);
                 if (result < 0) throw new VisaException(result);

@@ -339,7 +339,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO
         public void CreateLatchDocumentCsvFile(UInt64 value, int param)                                                 
         {
             // Relative path, so the file goes into the process working directory.
-            string FileName = "LatchDoc.csv";
+            string fileName = "LatchDoc.csv";
             try
             {
                 //sort them nicely and dump the csv file
@@ -351,7 +351,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO
                     // is caught below and no file is written.
                     sortList.Add(tmpLatch, tmpLatch);
                 }
-                using (TextWriter tw = new StreamWriter(FileName))
+                using (TextWriter tw = new StreamWriter(fileName))
                 {
                     tw.Write(LatchInfoDocumentBuilder.GetHeaderInfo());
                     tw.WriteLine();
@@ -434,14 +434,14 @@ namespace Keysight.ObtPhysics.NG.Core.IO
                 Type pType = pInfo.PropertyType;
 
                 // cast back to an IAddress for the handle
-                object PropertyLatch = Activator.CreateInstance(
+                object propertyAddress = Activator.CreateInstance(
                     typeof(BackDoorPropertyLatchAddress<>).MakeGenericType(new[] { pType }),
                     new object[] { propertyName, o, accessType });
 
                 // Add the string and IAddress objects to create a new Latch.
                 object addrHandle = Activator.CreateInstance(
                     typeof(BackDoorPropertyAddressHandle<>).MakeGenericType(new[] { pType }),
-                    new object[] { (IAddress)PropertyLatch });
+                    new object[] { (IAddress)propertyAddress });
 
                 // Each backdoor latch gets its own lock object since it shares no hardware
                 // session.

@@ -239,8 +239,8 @@ namespace Keysight.ObtPhysics.NG.Core.IO
         {
             PhysicsTrace.Trace(TraceEventType.Critical, String.Format("HeaderTest starting. loops: {0}", ntimes));
 
-            CodeTimer Timer = new CodeTimer();
-            Timer.Start();
+            CodeTimer timer = new CodeTimer();
+            timer.Start();
             
             for (int i = 0; i < ntimes; i++)
             {
@@ -262,7 +262,7 @@ namespace Keysight.ObtPhysics.NG.Core.IO
                 }
             } 
             // Stop() gives milliseconds, traced as whole seconds.
-            var elapsedsecs = (int) (Timer.Stop() / 1000D);
+            var elapsedsecs = (int) (timer.Stop() / 1000D);
             PhysicsTrace.Trace(TraceEventType.Critical, String.Format("HeaderTest Ok. {0} seconds", elapsedsecs));
             return true;
         }

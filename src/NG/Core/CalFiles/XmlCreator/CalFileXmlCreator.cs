@@ -20,9 +20,9 @@ namespace Keysight.ObtPhysics.NG.Core.CalFiles.XmlCreator
                 // Rewinds so the same stream can be parsed more than once.
                 s.Seek(0, SeekOrigin.Begin);
                 XmlSerializer serializer = new XmlSerializer(typeof(CalFileSettings[]));
-                var obj = (CalFileSettings[])serializer.Deserialize(s);
+                var settings = (CalFileSettings[])serializer.Deserialize(s);
 
-                foreach (CalFileSettings prop in obj)
+                foreach (CalFileSettings prop in settings)
                     if (prop.IsValid)
                     {
                         prop.IsFlashCache = isFlashCache;
@@ -55,9 +55,9 @@ namespace Keysight.ObtPhysics.NG.Core.CalFiles.XmlCreator
             {
                 s.Seek(0, SeekOrigin.Begin);
                 XmlSerializer serializer = new XmlSerializer(typeof(CalFileSettings[]));
-                var obj = (CalFileSettings[])serializer.Deserialize(s);
+                var settings = (CalFileSettings[])serializer.Deserialize(s);
 
-                foreach (CalFileSettings prop in obj)
+                foreach (CalFileSettings prop in settings)
                     if (prop.IsValid)
                     {
                         prop.FileNumber += fileNumberOffset;
